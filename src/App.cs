@@ -61,6 +61,7 @@ namespace PdfFiller
             MainWindow = mainWindow;
             ShutdownMode = ShutdownMode.OnMainWindowClose;
             mainWindow.Show();
+            await EnsureLicensedOnStartupAsync();
         }
 
         /// <summary>

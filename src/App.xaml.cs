@@ -22,7 +22,7 @@ public partial class App : System.Windows.Application
         var result = await gate.CheckAccessAsync();
         while (!result.IsLicensed)
         {
-            var dialog = new LicenseActivationWindow(gate, result.Message);
+            var dialog = new ActivationWindow(gate, result.Message);
             var activation = dialog.ShowDialog();
             if (activation != true)
             {

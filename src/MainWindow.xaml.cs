@@ -315,7 +315,7 @@ namespace PdfFiller
             SetLicensed(false);
             try
             {
-                LicenseGateResult deactivateResult = await _licenseGate.DeactivateAndClearAsync();
+                LicenseResult deactivateResult = await _licenseGate.DeactivateAndClearAsync();
                 // Local activation is treated as cleared whichever way this goes. Success only
                 // reflects whether the server was notified.
                 MessageBox.Show(

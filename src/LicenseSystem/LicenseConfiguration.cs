@@ -39,6 +39,8 @@ namespace PdfFiller.LicenseSystem
 
         public TimeSpan OfflineGracePeriod { get; private set; }
 
+        public bool CloseRegistrationOnUninstall { get; private set; }
+
         /// <summary>
         /// Throws InvalidOperationException unless ApiBase parses as an absolute https URI.
         /// </summary>
@@ -74,6 +76,18 @@ namespace PdfFiller.LicenseSystem
                 RevalidationInterval = TimeSpan.FromDays(7),
                 OfflineGracePeriod = TimeSpan.FromDays(14)
             };
+        }
+
+        /// <summary>
+        /// The defaults with the given product slug and API base, and the uninstall flag kept.
+        /// </summary>
+        public static LicenseConfiguration CreateDefault(string productSlug, string apiBase, bool closeRegistrationOnUninstall)
+        {
+            var configuration = CreateDefault();
+            configuration.ProductSlug = productSlug;
+            configuration.ApiBase = apiBase;
+            configuration.CloseRegistrationOnUninstall = closeRegistrationOnUninstall;
+            return configuration;
         }
     }
 }

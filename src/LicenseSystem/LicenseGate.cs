@@ -44,7 +44,16 @@ namespace PdfFiller.LicenseSystem
 
         public static LicenseGate CreateDefault()
         {
-            var configuration = LicenseConfiguration.CreateDefault();
+            return Create(LicenseConfiguration.CreateDefault());
+        }
+
+        public static LicenseGate CreateDefault(string productId, string licenseEndpoint, bool closeRegistrationOnUninstall)
+        {
+            return Create(LicenseConfiguration.CreateDefault(productId, licenseEndpoint, closeRegistrationOnUninstall));
+        }
+
+        private static LicenseGate Create(LicenseConfiguration configuration)
+        {
             var client = new LicenseClient(configuration);
             var store = new LicenseStore(configuration);
             return new LicenseGate(configuration, client, store);

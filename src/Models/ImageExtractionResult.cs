@@ -16,5 +16,14 @@ namespace PdfFiller.Models
         public List<string> ImageFiles { get; set; }
 
         public string OutputDirectory { get; set; }
+
+        public bool Success { get; set; }
+
+        public string ErrorMessage { get; set; }
+
+        public int ImageCount
+        {
+            get { return ImageFiles.Count; }
+        }
     }
 }

@@ -64,6 +64,11 @@ public class PdfDocument
     public bool IsEncrypted { get; set; }
 
     /// <summary>
+    /// Form fields read from the AcroForm
+    /// </summary>
+    public List<FormField> FormFields { get; set; } = new();
+
+    /// <summary>
     /// Custom metadata
     /// </summary>
     public Dictionary<string, string> Metadata { get; set; } = new();

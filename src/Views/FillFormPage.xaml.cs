@@ -57,7 +57,7 @@ namespace PdfFiller.Views
                     // The field list is shown only when the document reports fillable fields and
                     // the list is non-empty. Otherwise the no-fields card replaces it and the
                     // action buttons are hidden.
-                    if (_currentDocument.HasFillableFields && _currentDocument.FormFields.Any())
+                    if (_currentDocument.HasForms && _currentDocument.FormFields.Any())
                     {
                         FormFieldsCard.Visibility = Visibility.Visible;
                         NoFieldsCard.Visibility = Visibility.Collapsed;
@@ -152,13 +152,13 @@ namespace PdfFiller.Views
                             {
                                 // Checkbox state is sent as bool.ToString(), giving "True" or
                                 // "False".
-                                fieldValues[vm.FormField.FieldName] = vm.IsChecked.ToString();
+                                fieldValues[vm.FormField.Name] = vm.IsChecked.ToString();
                             }
                             else
                             {
                                 // Null text becomes an empty string, so every listed field is sent
                                 // with some value.
-                                fieldValues[vm.FormField.FieldName] = vm.Value ?? string.Empty;
+                                fieldValues[vm.FormField.Name] = vm.Value ?? string.Empty;
                             }
                         }
                     }

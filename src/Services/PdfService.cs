@@ -73,13 +73,16 @@ public class PdfService : IPdfService
                         checkBox.Checked = string.Equals(fieldValue.Value, bool.TrueString, StringComparison.OrdinalIgnoreCase);
                         break;
                     case PdfRadioButtonField radioButton when optionIndex >= 0:
-                        radioButton.SelectedIndex = optionIndex;
+                        // Radio and choice values are written here: PDFsharp 6.2.4's SelectedIndex
+                        // writes an object reference or a quoted string as the value. The group's value
+                        // and the chosen button's state name the option; the other buttons are off.
+                        radioButton.Elements.SetName("/V", "/" + fieldValue.Value);
+                        var buttons = GetWidgets(radioButton).ToList();
+                        for (int i = 0; i < buttons.Count; i++)
+                            buttons[i].Elements.SetName("/AS", i == optionIndex ? "/" + fieldValue.Value : "/Off");
                         break;
-                    case PdfComboBoxField comboBox when optionIndex >= 0:
-                        comboBox.SelectedIndex = optionIndex;
-                        break;
-                    case PdfListBoxField listBox when optionIndex >= 0:
-                        listBox.SelectedIndex = optionIndex;
+                    case PdfChoiceField choice when optionIndex >= 0:
+                        choice.Elements.SetString("/V", fieldValue.Value);
                         break;
                 }
             }
@@ -314,7 +317,7 @@ public class PdfService : IPdfService
 
     /// <summary>
     /// A choice field's /Opt entries (the export value of a pair), or a radio group's states in the
-    /// order of its buttons, which is the order of SelectedIndex.
+    /// order of its buttons.
     /// </summary>
     private static List<string> GetOptions(PdfAcroField field)
     {

@@ -7,6 +7,7 @@ using PdfFiller.Services;
 using PdfSharp.Drawing;
 using PdfSharp.Pdf;
 using PdfSharp.Pdf.AcroForms;
+using PdfSharp.Pdf.Advanced;
 using PdfSharp.Pdf.IO;
 using Xunit;
 using PdfPigDocument = UglyToad.PdfPig.PdfDocument;
@@ -40,11 +41,16 @@ namespace PdfFiller.Tests
 
             Assert.Equal(1, document.PageCount);
             Assert.True(document.HasForms);
-            Assert.Equal(new[] { "Name", "Agree" }, document.FormFields.Select(f => f.Name));
+            Assert.Equal(new[] { "Name", "Agree", "Size", "Color" }, document.FormFields.Select(f => f.Name));
             Assert.Equal(Models.FieldType.Text, document.FormFields[0].Type);
             Assert.Equal("Old", document.FormFields[0].Value);
             Assert.Equal(Models.FieldType.Checkbox, document.FormFields[1].Type);
             Assert.Equal("False", document.FormFields[1].Value);
+            Assert.Equal(Models.FieldType.RadioButton, document.FormFields[2].Type);
+            Assert.Equal("Small", document.FormFields[2].Value);
+            Assert.Equal(new[] { "Small", "Large" }, document.FormFields[2].Options);
+            Assert.Equal(Models.FieldType.Dropdown, document.FormFields[3].Type);
+            Assert.Equal(new[] { "Red", "Blue" }, document.FormFields[3].Options);
         }
 
         [Fact]
@@ -53,12 +59,17 @@ namespace PdfFiller.Tests
             string output = InFolder("filled.pdf");
 
             // As FillFormPage sends them: text as typed, a checkbox as bool.ToString().
-            var values = new Dictionary<string, string> { { "Name", "Ada Lovelace" }, { "Agree", "True" } };
+            var values = new Dictionary<string, string> { { "Name", "Ada Lovelace" }, { "Agree", "True" }, { "Size", "Large" }, { "Color", "Blue" } };
             Assert.True(await _service.FillFormAsync(_form, values, output));
 
             using var filled = PdfReader.Open(output, PdfDocumentOpenMode.Import);
             Assert.Equal("Ada Lovelace", ((PdfTextField)filled.AcroForm.Fields["Name"]).Text);
             Assert.True(((PdfCheckBoxField)filled.AcroForm.Fields["Agree"]).Checked);
+            var size = filled.AcroForm.Fields["Size"];
+            Assert.Equal("/Large", size.Elements.GetName("/V"));
+            Assert.Equal(new[] { "/Off", "/Large" }, size.Elements.GetArray("/Kids").Elements
+                .Select(kid => ((PdfDictionary)((PdfReference)kid).Value).Elements.GetName("/AS")));
+            Assert.Equal("Blue", filled.AcroForm.Fields["Color"].Elements.GetString("/V"));
         }
 
         [Fact]

@@ -205,6 +205,13 @@ public class PdfService : IPdfService
             document.Options.NoCompression = false;
             document.Options.CompressContentStreams = true;
             document.Options.FlateEncodeMode = PdfFlateEncodeMode.BestCompression;
+            // The options above reach only the streams PDFsharp writes itself, not those the file already holds.
+            foreach (var dictionary in document.Internals.GetAllObjects().OfType<PdfDictionary>())
+            {
+                if (dictionary.Stream != null && !dictionary.Stream.IsFiltered())
+                    dictionary.Stream.Zip();
+            }
+
             document.Save(outputPath);
         });
     }

@@ -138,28 +138,22 @@ namespace PdfFiller.Tests
         [Fact]
         public async Task Compress_KeepsThePages()
         {
-            string input = MakePdf("big.pdf", 3, 100, 200, 300);
+            // About 60 lines of unfiltered page content.
+            string line = "The quick brown fox jumps over the lazy dog";
+            string input = MakeTextPdf("big.pdf", string.Join("\n", Enumerable.Repeat(line, 60)), "Last page");
             string output = InFolder("small.pdf");
 
             Assert.True(await _service.CompressPdfAsync(input, output));
 
-            Assert.Equal(new[] { 100.0, 200.0, 300.0 }, PageWidths(output));
+            Assert.True(new FileInfo(output).Length < new FileInfo(input).Length);
+            Assert.Equal(2, PageWidths(output).Length);
+            Assert.Matches("lazy dog.*Last page", (await _service.ExtractTextAsync(output)).Replace(Environment.NewLine, " "));
         }
 
         [Fact]
         public async Task ExtractText_ReadsEveryPageInOrder()
         {
-            string input = InFolder("text.pdf");
-            using (var document = new PdfDocument())
-            {
-                foreach (string text in new[] { "First page", "Second page" })
-                {
-                    using var graphics = XGraphics.FromPdfPage(document.AddPage());
-                    graphics.DrawString(text, new XFont("Arial", 14), XBrushes.Black, new XPoint(50, 100));
-                }
-
-                document.Save(input);
-            }
+            string input = MakeTextPdf("text.pdf", "First page", "Second page");
 
             string extracted = await _service.ExtractTextAsync(input);
 
@@ -264,6 +258,26 @@ namespace PdfFiller.Tests
             using var document = new PdfDocument();
             for (int i = 0; i < pageCount; i++)
                 document.AddPage().Width = XUnit.FromPoint(widths[Math.Min(i, widths.Length - 1)]);
+            document.Save(path);
+            return path;
+        }
+
+        /// <summary>
+        /// A PDF with a page for each text, one line of it under another, its streams left unfiltered.
+        /// </summary>
+        private string MakeTextPdf(string name, params string[] pageTexts)
+        {
+            string path = InFolder(name);
+            using var document = new PdfDocument();
+            document.Options.NoCompression = true;
+            foreach (string text in pageTexts)
+            {
+                using var graphics = XGraphics.FromPdfPage(document.AddPage());
+                string[] lines = text.Split('\n');
+                for (int i = 0; i < lines.Length; i++)
+                    graphics.DrawString(lines[i], new XFont("Arial", 10), XBrushes.Black, new XPoint(50, 50 + 12 * i));
+            }
+
             document.Save(path);
             return path;
         }

@@ -228,10 +228,13 @@ namespace PdfFiller
         /// </summary>
         private bool IsWindowOnScreen()
         {
-            double windowLeft = Left;
-            double windowTop = Top;
-            double windowRight = windowLeft + Width;
-            double windowBottom = windowTop + Height;
+            // Left, Top, Width and Height are device-independent units while WorkingArea is in
+            // pixels, so the window rectangle is scaled by the DPI before they are compared.
+            DpiScale dpi = VisualTreeHelper.GetDpi(this);
+            double windowLeft = Left * dpi.DpiScaleX;
+            double windowTop = Top * dpi.DpiScaleY;
+            double windowRight = windowLeft + Width * dpi.DpiScaleX;
+            double windowBottom = windowTop + Height * dpi.DpiScaleY;
 
             foreach (System.Windows.Forms.Screen screen in System.Windows.Forms.Screen.AllScreens)
             {

@@ -78,16 +78,24 @@ namespace PdfFiller.Views
                 // Get available path (handles duplicates automatically)
                 string outputPath = FileNameHelper.GetAvailablePath(saveFileDialog.FileName);
                 
-                // CreateNew throws if the file exists, so an existing file is never overwritten.
-                // GetAvailablePath picks a free name first. Encoding.UTF8 writes a byte order mark
-                // at the start.
-                using (var writer = new StreamWriter(new FileStream(outputPath, FileMode.CreateNew), System.Text.Encoding.UTF8))
+                try
                 {
-                    writer.Write(TxtExtractedText.Text);
+                    // CreateNew throws if the file exists, so an existing file is never overwritten.
+                    // GetAvailablePath picks a free name first. Encoding.UTF8 writes a byte order
+                    // mark at the start.
+                    using (var writer = new StreamWriter(new FileStream(outputPath, FileMode.CreateNew), System.Text.Encoding.UTF8))
+                    {
+                        writer.Write(TxtExtractedText.Text);
+                    }
+
+                    MessageBox.Show("Text saved successfully!", "Success", 
+                        MessageBoxButton.OK, MessageBoxImage.Information);
                 }
-                
-                MessageBox.Show("Text saved successfully!", "Success", 
-                    MessageBoxButton.OK, MessageBoxImage.Information);
+                catch (Exception ex)
+                {
+                    MessageBox.Show($"Error saving text: {ex.Message}", "Error", 
+                        MessageBoxButton.OK, MessageBoxImage.Error);
+                }
             }
         }
     }

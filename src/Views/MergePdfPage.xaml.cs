@@ -20,6 +20,7 @@ namespace PdfFiller.Views
         /// output, and each path appears at most once.
         /// </summary>
         private readonly ObservableCollection<string> _files;
+        private bool _isMerging;
 
         public MergePdfPage()
         {
@@ -115,17 +116,19 @@ namespace PdfFiller.Views
                 try
                 {
                     var outputPath = FileNameHelper.GetAvailablePath(saveDialog.FileName);
+                    _isMerging = true;
                     BtnMerge.IsEnabled = false;
                     BtnMerge.Content = "Merging...";
 
                     // Passes a snapshot copy, so changes to the list while the merge is awaited do
                     // not affect the input.
-                    var success = await _pdfService.MergePdfsAsync(_files.ToList(), outputPath);
+                    var mergedFiles = _files.ToList();
+                    var success = await _pdfService.MergePdfsAsync(mergedFiles, outputPath);
 
                     if (success)
                     {
                         var result = MessageBox.Show(
-                            $"Successfully merged {_files.Count} PDFs!\n\nWould you like to open the merged file?",
+                            $"Successfully merged {mergedFiles.Count} PDFs!\n\nWould you like to open the merged file?",
                             "Success", MessageBoxButton.YesNo, MessageBoxImage.Information);
 
                         if (result == MessageBoxResult.Yes)
@@ -133,9 +136,11 @@ namespace PdfFiller.Views
                             System.Diagnostics.Process.Start(outputPath);
                         }
 
-                        // The list is cleared only after the message, so the count shown is still
-                        // the number actually merged.
-                        _files.Clear();
+                        // Only the merged files leave the list; files added during the merge stay.
+                        foreach (var file in mergedFiles)
+                        {
+                            _files.Remove(file);
+                        }
                     }
                     else
                     {
@@ -149,7 +154,8 @@ namespace PdfFiller.Views
                 }
                 finally
                 {
-                    BtnMerge.IsEnabled = true;
+                    _isMerging = false;
+                    BtnMerge.IsEnabled = _files.Count >= 2;
                     BtnMerge.Content = "Merge PDFs";
                 }
             }
@@ -158,9 +164,9 @@ namespace PdfFiller.Views
         private void UpdateFileCount()
         {
             TxtFileCount.Text = _files.Count == 0 ? "No files added" : $"{_files.Count} file(s) added";
-            // Keeps the Merge button disabled until there are at least two files; the
-            // constructor's handler calls this on every collection change.
-            BtnMerge.IsEnabled = _files.Count >= 2;
+            // Keeps the Merge button disabled until there are at least two files and while a merge
+            // runs; the constructor's handler calls this on every collection change.
+            BtnMerge.IsEnabled = !_isMerging && _files.Count >= 2;
         }
     }
 }

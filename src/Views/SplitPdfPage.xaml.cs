@@ -30,8 +30,8 @@ namespace PdfFiller.Views
         }
 
         /// <summary>
-        /// Async void because it is an event handler; an exception from LoadPdfAsync here is not
-        /// caught by this method.
+        /// Async void because it is an event handler, so an exception from LoadPdfAsync is caught
+        /// here and shown to the user.
         /// </summary>
         private async void BtnBrowse_Click(object sender, RoutedEventArgs e)
         {
@@ -46,19 +46,26 @@ namespace PdfFiller.Views
                 _inputFile = dialog.FileName;
                 TxtInputFile.Text = dialog.FileName;
 
-                // The page count has to be loaded before the options appear, because the range end
-                // is prefilled from it.
-                var pdfInfo = await _pdfService.LoadPdfAsync(dialog.FileName);
-                _pageCount = pdfInfo.PageCount;
+                try
+                {
+                    // The page count has to be loaded before the options appear, because the range
+                    // end is prefilled from it.
+                    var pdfInfo = await _pdfService.LoadPdfAsync(dialog.FileName);
+                    _pageCount = pdfInfo.PageCount;
 
-                TxtPageInfo.Text = $"📄 {_pageCount} page(s)";
-                TxtPageInfo.Visibility = Visibility.Visible;
-                OptionsCard.Visibility = Visibility.Visible;
-                BtnSplit.IsEnabled = true;
+                    TxtPageInfo.Text = $"📄 {_pageCount} page(s)";
+                    TxtPageInfo.Visibility = Visibility.Visible;
+                    OptionsCard.Visibility = Visibility.Visible;
+                    BtnSplit.IsEnabled = true;
 
-                // Prefills the range as the whole document, e.g. a 12-page file shows From 1 To
-                // 12.
-                TxtEndPage.Text = _pageCount.ToString();
+                    // Prefills the range as the whole document, e.g. a 12-page file shows From 1
+                    // To 12.
+                    TxtEndPage.Text = _pageCount.ToString();
+                }
+                catch (Exception ex)
+                {
+                    MessageBox.Show($"Error loading PDF: {ex.Message}", "Error", MessageBoxButton.OK, MessageBoxImage.Error);
+                }
             }
         }
         private async void BtnSplit_Click(object sender, RoutedEventArgs e)

@@ -108,13 +108,13 @@ namespace PdfFiller
             {
                 // "(offline)" is shown only when a check result reports offline grace. Callers
                 // that pass null always get the plain label.
-                lblSatus.Text = gateResult != null && gateResult.IsOfflineGrace ? "Professional PDF Tool - Activated (offline)" : "Professional PDF Tool - Activated";
+                lblStatus.Text = gateResult != null && gateResult.IsOfflineGrace ? "Professional PDF Tool - Activated (offline)" : "Professional PDF Tool - Activated";
                 TxtActivateButton.Text = "Activation";
                 BtnResetActivation.Visibility = Visibility.Visible;
             }
             else
             {
-                lblSatus.Text = "Professional PDF Tool - Not Activated";
+                lblStatus.Text = "Professional PDF Tool - Not Activated";
                 TxtActivateButton.Text = "Activate";
                 BtnResetActivation.Visibility = Visibility.Collapsed;
             }
@@ -291,7 +291,7 @@ namespace PdfFiller
             ShowActivationRequired(null);
         }
 
-        private void lblSatus_MouseDown(object sender, System.Windows.Input.MouseButtonEventArgs e)
+        private void lblStatus_MouseDown(object sender, System.Windows.Input.MouseButtonEventArgs e)
         {
             BtnActivate_Click(sender, e);
         }

@@ -3,7 +3,7 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
 using PdfFiller.Properties;
-using PdfFiller.Views; // Import views namespace
+using PdfFiller.Views;
 using PdfFiller.LicenseSystem;
 
 namespace PdfFiller
@@ -298,8 +298,8 @@ namespace PdfFiller
 
         private void BtnExtractImages_Click(object sender, RoutedEventArgs e)
         {
-             MainFrame.Navigate(new Views.ExtractImagesPage());
-             HighlightButton(BtnExtractImages);
+            MainFrame.Navigate(new ExtractImagesPage());
+            HighlightButton(BtnExtractImages);
         }
 
         private async void BtnResetActivation_Click(object sender, RoutedEventArgs e)

@@ -39,8 +39,7 @@ namespace PdfFiller.Views
                 {
                     // Text is extracted as soon as a file is picked; there is no separate extract
                     // step. If extraction fails, the earlier text and card stay as they were.
-                    string extractedText = await _pdfService.ExtractTextAsync(openFileDialog.FileName);
-                    TxtExtractedText.Text = extractedText;
+                    TxtExtractedText.Text = await _pdfService.ExtractTextAsync(openFileDialog.FileName);
                     ResultCard.Visibility = Visibility.Visible;
                 }
                 catch (Exception ex)

@@ -151,12 +151,9 @@ namespace PdfFiller.Views
                 // Enable save button
                 BtnSave.IsEnabled = true;
 
-                // Get page count
-                int pageCount = PdfViewer.PageCount;
-
                 TxtStatus.Text = $"Loaded: {Path.GetFileName(_currentFilePath)} - Click on fields to edit";
                 // Always shows page 1; nothing here updates it as the view moves.
-                TxtPageInfo.Text = $"Page 1 of {pageCount}";
+                TxtPageInfo.Text = $"Page 1 of {PdfViewer.PageCount}";
                 TxtFieldCount.Text = "Form fields ready for editing";
                 // A freshly loaded file counts as unmodified.
                 _hasUnsavedChanges = false;

@@ -155,7 +155,7 @@ namespace PdfFiller.Views
                 finally
                 {
                     _isMerging = false;
-                    BtnMerge.IsEnabled = _files.Count >= 2;
+                    UpdateFileCount();
                     BtnMerge.Content = "Merge PDFs";
                 }
             }
